@@ -67,7 +67,7 @@ namespace FenbeRex.SAEmbeddedServicesInstallationUtility.EmbeddedServices.Embedd
                             }
                             break;
                         }
-                    case eEmbeddedServiceAction.Uninstall:
+                    case eEmbeddedServiceAction.Undeploy:
                         {
                             objError = UnInstallEmbeddedService(a_IEmbeddedServicesEngine, a_EmbeddedServiceData, a_LogId, a_SenderID, ref a_EmbeddedServicesResult);
                             break;
@@ -175,6 +175,7 @@ namespace FenbeRex.SAEmbeddedServicesInstallationUtility.EmbeddedServices.Embedd
                 // earlier attempt leaks into this report.
                 a_EmbeddedServicesResult = new EmbeddedServicesResult();
                 a_EmbeddedServicesResult.Name = a_EmbeddedServiceData.Name;
+                a_EmbeddedServicesResult.ServerLogID = a_ServerLogID;
 
                 // Set Account in the result object
                 objError = SetAccountInResultFile(a_EmbeddedServicesResult, a_SenderID);
@@ -265,6 +266,7 @@ namespace FenbeRex.SAEmbeddedServicesInstallationUtility.EmbeddedServices.Embedd
                 objError = new Error();
                 a_EmbeddedServicesResult = new EmbeddedServicesResult();
                 a_EmbeddedServicesResult.Name = a_EmbeddedServiceData.Name;
+                a_EmbeddedServicesResult.ServerLogID = a_ServerLogID;
 
                 // Set Account in the result object
                 objError = SetAccountInResultFile(a_EmbeddedServicesResult, a_SenderID);
@@ -619,9 +621,13 @@ namespace FenbeRex.SAEmbeddedServicesInstallationUtility.EmbeddedServices.Embedd
                     else
                     {
                         Log4cplus.INFO_LogMessage(string.Format("The embedded service {0} need be upgrade", a_EmbeddedServiceData.Name));
-                        // Unlike a fresh install, the zip path itself is handed to the engine
-                        // without extraction, and the downloaded file is not deleted afterwards.
-                        objError = a_IEmbeddedServicesEngine.Upgrade(a_EmbeddedServiceData, embeddedServiceSetup);
+                        // As for a fresh install, the zip is extracted into its folder and the engine
+                        // upgrades from there; the downloaded file is not deleted afterwards.
+                        objError = m_UnZipDlegate(embeddedServiceSetup);
+                        if (objError.Success)
+                        {
+                            objError = a_IEmbeddedServicesEngine.Upgrade(a_EmbeddedServiceData, Path.GetDirectoryName(embeddedServiceSetup));
+                        }
                         if (!objError.Success)
                         {
                             Log4cplus.ERROR_LogMessage(string.Format("Failed to upgrade the embedded service {0}", a_EmbeddedServiceData.Name));
