@@ -25,10 +25,7 @@ namespace FenbeRex.SAInfrastructure.UnmanagedInterface
 
         public static Error GetServiceBinPath(string a_ServiceName, ref string a_BinPath)
         {
-            string l_Value = null;
-            Error l_Err = GetValue(a_ServiceName, ServiceStore.ImagePath, ref l_Value);
-            a_BinPath = l_Value;
-            return l_Err;
+            return GetValue(a_ServiceName, ServiceStore.ImagePath, ref a_BinPath);
         }
 
         public static Error GetServiceDescription(string a_ServiceName, ref string a_Description)

@@ -40,6 +40,7 @@ namespace FenbeRex.SAInfrastructure.UnmanagedInterface
         public Error GetTeamViewerClientID(ref int a_ClientID)
         {
             Error l_Err = new Error();
+            RegistryKey l_Key = null;
             try
             {
                 if (!m_Initialized)
@@ -47,10 +48,14 @@ namespace FenbeRex.SAInfrastructure.UnmanagedInterface
                     l_Err.SetError(0, "The TeamViewer API is not initialized");
                     return l_Err;
                 }
-                using (RegistryKey l_BaseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32))
-                using (RegistryKey l_Key = l_BaseKey.OpenSubKey("SOFTWARE\\TeamViewer"))
+                l_Err = ExternalCallRegistry.OpenRegistryWow("SOFTWARE\\TeamViewer", ref l_Key);
+                if (!l_Err.Success)
                 {
-                    object l_ClientID = (l_Key == null) ? null : l_Key.GetValue("ClientID");
+                    return l_Err;
+                }
+                using (l_Key)
+                {
+                    object l_ClientID = l_Key.GetValue("ClientID");
                     if (l_ClientID == null)
                     {
                         l_Err.SetError(0, "TeamViewer has no ClientID");

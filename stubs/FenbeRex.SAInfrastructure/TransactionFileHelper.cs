@@ -85,6 +85,7 @@ namespace FenbeRex.SAInfrastructure.TransactionFileHelper
             {
                 l_Addresses.Add(a_Command.FenbeRexServerNetworkParameters.ServerAddress);
             }
+            // Stays the result when no address is configured; each try below replaces it.
             l_Err.SetError(0, "No FenbeRex server address is configured");
 
             foreach (string l_Address in l_Addresses)
