@@ -32,6 +32,7 @@ namespace FenbeRex.SAEmbeddedServicesInstallationUtility.EmbeddedServices.Embedd
 
             if (0 == l_EnableTeamViewer)
             {
+                GC.SuppressFinalize(this);
                 throw new Exception("The embedded services team viewer is not enable");
             }
             Log4cplus.DEBUG_LogMessage("Leave");
@@ -39,7 +40,7 @@ namespace FenbeRex.SAEmbeddedServicesInstallationUtility.EmbeddedServices.Embedd
 
         /// <summary>
         /// The finalizer runs the same Dispose logic, so garbage collection alone can stop the
-        /// service and set its start type to Auto.
+        /// service and set its start type to Auto, unless Dispose has already run.
         /// </summary>
         ~TeamViewerEmbeddedServicesEngine()
         {
@@ -1009,6 +1010,7 @@ namespace FenbeRex.SAEmbeddedServicesInstallationUtility.EmbeddedServices.Embedd
             Error l_Err = new Error();
             string l_ErrorMessage = null;
             EmbeddedServiceData l_EmbeddedServiceData = null;
+            GC.SuppressFinalize(this);
 
             try
             {
