@@ -525,7 +525,7 @@ namespace FenbeRex.SAEmbeddedServicesInstallationUtility.EmbeddedServices.Embedd
                 l_Err = IsOemIdValid(l_OemID);
                 if (!l_Err.Success)
                 {
-                    Log4cplus.ERROR_LogMessage(string.Format(string.Format("The oem id is not valid")));
+                    Log4cplus.ERROR_LogMessage("The oem id is not valid");
                     goto function_return;
                 }
 
@@ -576,7 +576,7 @@ namespace FenbeRex.SAEmbeddedServicesInstallationUtility.EmbeddedServices.Embedd
 
                 // WaitForExit has no timeout, so a hung installer blocks this call indefinitely.
                 // The exit code is not checked.
-                using (l_TeamViewerSetupProcess = System.Diagnostics.Process.Start(l_TeamViewerSetupProcessStartInfo))
+                using (l_TeamViewerSetupProcess = Process.Start(l_TeamViewerSetupProcessStartInfo))
                 {
                     l_TeamViewerSetupProcess.WaitForExit();
                     Log4cplus.Persistent_LogMessage("The Team Viewer setup have been completed");
@@ -924,7 +924,7 @@ namespace FenbeRex.SAEmbeddedServicesInstallationUtility.EmbeddedServices.Embedd
                 a_OemID = (string)l_TeamViewerRegistry.GetValue("OEMID", string.Empty);
                 if (a_OemID == string.Empty)
                 {
-                    Log4cplus.INFO_LogMessage(string.Format("No value found for the team viewer oem id in the registry"));
+                    Log4cplus.INFO_LogMessage("No value found for the team viewer oem id in the registry");
                 }
             }
             catch (Exception l_e)
