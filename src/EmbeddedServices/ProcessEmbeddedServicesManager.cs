@@ -51,7 +51,7 @@ namespace FenbeRex.SAEmbeddedServicesInstallationUtility.EmbeddedServices.Embedd
                 // The engine is initialised on every task with this manager's delegate, stop event
                 // and sender, so one engine instance can be reused across tasks.
                 a_IEmbeddedServicesEngine.Init(m_UnZipDlegate, m_StopEvent, a_SenderID);
-                // Any action other than Deploy or Uninstall falls through untouched, leaving
+                // Any action other than Deploy or Undeploy falls through untouched, leaving
                 // objError as a fresh Error, so the task is logged and returned as a success.
                 switch (a_EmbeddedServiceData.Action)
                 {
@@ -316,7 +316,7 @@ namespace FenbeRex.SAEmbeddedServicesInstallationUtility.EmbeddedServices.Embedd
             {
                 objError.SetError(ex);
                 Log4cplus.ERROR_LogMessage(objError.BuildErrorReport());
-                // If the exception happened before line 220 ran, the result may still be the
+                // If the exception happened before the new result was created, it may still be the
                 // caller's original reference, which can be null.
                 a_EmbeddedServicesResult.State = EmbeddedServicesState.UninstallFailed;
                 a_EmbeddedServicesResult.ErrorDescription = string.Format("Failed to uninstall {0}, Description {1}", a_EmbeddedServiceData.Name, ex.Message);
