@@ -62,8 +62,7 @@ namespace FenbeRex.SAEmbeddedServicesInstallationUtility.EmbeddedServices
                 else
                 {
                     // IsDefined has already accepted the name, so this Parse is case-sensitive and
-                    // exact; a numeric string like "0" is also accepted by IsDefined and maps to
-                    // the first member.
+                    // exact; IsDefined accepts member names only, not numeric strings like "0".
                     eEmbeddedServiceNames embeddedServiceNameEnum = (eEmbeddedServiceNames)System.Enum.Parse(typeof(eEmbeddedServiceNames), a_Name);
                     switch (embeddedServiceNameEnum)
                     {
